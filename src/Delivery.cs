@@ -23,12 +23,10 @@ public sealed partial record Delivery(string Kind, string Ref)
     /// Eight digits, T, six digits, Z, a dash, then exactly eight lowercase hex digits, so an id
     /// with uppercase hex fails.
     /// </summary>
-    [GeneratedRegex("^[0-9]{8}T[0-9]{6}Z-[0-9a-f]{8}$")]
-    private static partial Regex InboxId();
+        private static Regex InboxId() => new("^[0-9]{8}T[0-9]{6}Z-[0-9a-f]{8}$");
 
     /// <summary>Ét led i en linjeadresse.</summary>
-    [GeneratedRegex("^[A-Za-z0-9_-]{1,64}$")]
-    private static partial Regex Segment();
+        private static Regex Segment() => new("^[A-Za-z0-9_-]{1,64}$");
 
     public static (Delivery? Value, string? Error) Parse(string raw)
     {

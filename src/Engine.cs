@@ -228,8 +228,8 @@ public sealed class EngineInstaller
         using var response = await _http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
         response.EnsureSuccessStatusCode();
         var total = response.Content.Headers.ContentLength;
-        await using var source = await response.Content.ReadAsStreamAsync(ct);
-        await using var sink = File.Create(to);
+        using var source = await response.Content.ReadAsStreamAsync(ct);
+        using var sink = File.Create(to);
         var buffer = new byte[80 * 1024];
         long read = 0; int lastReported = -1;
         int n;
@@ -255,7 +255,7 @@ public sealed class EngineInstaller
 
     static async Task<string> Sha256Async(string path, CancellationToken ct)
     {
-        await using var stream = File.OpenRead(path);
+        using var stream = File.OpenRead(path);
         var hash = await SHA256.HashDataAsync(stream, ct);
         // Lowercase hex matches what ChecksumFor returns.
         return Convert.ToHexString(hash).ToLowerInvariant();

@@ -59,7 +59,7 @@ public interface IInboxReplies
 
 public interface IOwnerPassphrasePrompt
 {
-    Task<string> AskAsync(string text, string error, CancellationToken ct);
+    Task<string?> AskAsync(string text, string? error, CancellationToken ct);
 }
 
 public interface IPlatform

@@ -144,7 +144,7 @@ public static partial class InboxOrders
             // reported first.
             var b = BridgeRequest.Parse(root["bridge"]);
             if (b.Error is not null) return (null, b.Error);   // already in plain language
-            bridge = b.Bridge;
+            bridge = b.Request;
         }
 
         // Only a string name counts; a numeric or missing name leaves null, and Slug then builds
@@ -389,12 +389,10 @@ public static partial class InboxOrders
     /// With IgnoreCase, uppercase letters pass, so a name is 1 to 64 characters and starts with a
     /// letter or digit. IsProfileName separately refuses ".." and a trailing dot.
     /// </summary>
-    [GeneratedRegex(@"^[a-z0-9][a-z0-9._-]{0,63}$", RegexOptions.IgnoreCase)]
-    private static partial Regex ProfileName();
+        private static Regex ProfileName() => new(@"^[a-z0-9][a-z0-9._-]{0,63}$", RegexOptions.IgnoreCase);
 
     /// <summary>What falls outside a profile name, for deriving one from a slug.</summary>
-    [GeneratedRegex(@"[^a-z0-9._-]+")]
-    private static partial Regex NotProfileChars();
+        private static Regex NotProfileChars() => new(@"[^a-z0-9._-]+");
 
     /// <summary>
     /// The recipe's name folded into a slug: lowercase, anything else a hyphen, at most 60
@@ -415,6 +413,5 @@ public static partial class InboxOrders
     /// <summary>
     /// Dots are not slug characters, but æ, ø, å and underscore are.
     /// </summary>
-    [GeneratedRegex(@"[^a-z0-9æøå_-]+")]
-    private static partial Regex SlugChars();
+        private static Regex SlugChars() => new(@"[^a-z0-9æøå_-]+");
 }

@@ -296,7 +296,7 @@ public sealed partial class JobLoop
         if (result.Collected is { } harvest)
         {
             byte[] body = System.Text.Encoding.UTF8.GetBytes(harvest.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
-            await using (var ms = new MemoryStream(body))
+            using (var ms = new MemoryStream(body))
             {
                 uploaded.Add(await _platform.UploadAssetAsync(
                     job.AssemblyLineId, job.TaskId, job.JobId, stem + ".json", "application/json", ms, ct));
@@ -332,7 +332,7 @@ public sealed partial class JobLoop
                 string path = Path.Combine(runDir, $"{index}-{name}");
 
                 await _browser.SaveArtifactAsync(artifact.Url, path, ct);
-                await using (FileStream file = File.OpenRead(path))
+                using (FileStream file = File.OpenRead(path))
                 {
                     uploaded.Add(await _platform.UploadAssetAsync(
                         job.AssemblyLineId, job.TaskId, job.JobId, name, ContentTypeFor(name), file, ct));

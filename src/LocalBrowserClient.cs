@@ -36,7 +36,7 @@ public sealed class LocalBrowserClient : ILocalBrowser
         return request;
     }
 
-    public async Task<string> OpenSessionAsync(string profile, string channel, CancellationToken ct,
+    public async Task<string> OpenSessionAsync(string profile, string? channel, CancellationToken ct,
                                                string? startUrl = null, bool headed = false)
     {
         using var request = Authed(HttpMethod.Post, "/v1/sessions");
@@ -163,12 +163,12 @@ public sealed class LocalBrowserClient : ILocalBrowser
             if (status == "done" || status == "failed")
             {
                 return new RunResult(
-                    Success: status == "done",
+                    Ok: status == "done",
                     Status: status,
-                    Result: state?["result"]?.DeepClone(),
+                    Collected: state?["result"]?.DeepClone(),
                     Error: state?["error"]?.GetValue<string>(),
                     Artifacts: ReadArtifacts(state?["artifacts"]),
-                    HitRoundCap: cap);
+                    ReachedRoundCap: cap);
             }
 
             // Cancellation through ct ends the delay and the loop with an exception rather than a
@@ -218,7 +218,7 @@ public sealed class LocalBrowserClient : ILocalBrowser
         response.EnsureSuccessStatusCode();
         Directory.CreateDirectory(Path.GetDirectoryName(toFile)!);
         // File.Create replaces any existing file at the target path.
-        await using var file = File.Create(toFile);
+        using var file = File.Create(toFile);
         await response.Content.CopyToAsync(file, ct);
     }
 

@@ -196,7 +196,7 @@ public sealed class LocalRunner
         string? held = null;
         try
         {
-            sessionId = await browser.OpenSessionAsync(profile, job.Channel, ct: ct, showBrowser: show);
+            sessionId = await browser.OpenSessionAsync(profile, job.Channel, ct: ct, headed: show);
             // Med en bro får opskriften et hold-trin.
             var hold = recipe.Bridge is not null && bridgeTickets is not null;
             var execute = hold ? recipe.Bridge!.WithHoldStep(recipe.Document) : recipe.Document;

@@ -39,9 +39,8 @@ public interface IVaultReader {
 
   /// <summary>Pre-flight for the spawn path: ensures the identity and release the browser's own
   /// vault parameters name, asking for approval only when one is really missing. Returns null when
-  /// the browser is ready, else the reason. Default no-op (test doubles have nothing to prepare).</summary>
-  Task<string?> PrepareAsync(string vault, string item, string? recipe, CancellationToken ct) =>
-    Task.FromResult<string?>(null);
+  /// the browser is ready, else the reason.</summary>
+  Task<string?> PrepareAsync(string vault, string item, string? recipe, CancellationToken ct);
 }
 
 /// <summary>The vault did not release the value; the message is for the log and carries no secret.</summary>
@@ -199,7 +198,7 @@ public sealed class CliVaultReader(string exe, string identityPath, ITokenStore 
     if (text.Contains("consent_unavailable", StringComparison.Ordinal) ||
         text.Contains("could not be obtained", StringComparison.Ordinal))
       return "vaulten kunne ikke spørge dig — intet blev udleveret";
-    var last = text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+    var last = text.Split('\n').Select(l => l.Trim()).Where(l => l != "")
       .LastOrDefault() ?? "";
     if (last.Length == 0) return "vaulten sagde nej uden en grund";
     if (last.StartsWith("vault: ", StringComparison.Ordinal)) last = last["vault: ".Length..];

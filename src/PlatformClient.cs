@@ -97,7 +97,7 @@ public sealed class PlatformClient : IPlatform
 
     public async Task ReportAsync(string jobId, string runId, JobOutcome outcome, string logs, CancellationToken ct)
     {
-        using var request = Authed(HttpMethod.Patch, $"{Base}/runs/{runId}/jobs/{jobId}");
+        using var request = Authed(new HttpMethod("PATCH"), $"{Base}/runs/{runId}/jobs/{jobId}");
         // The status is always completed; only the conclusion and the logs vary.
         request.Content = JsonContent.Create(new { status = "completed", conclusion = outcome.Wire(), logs });
         using var response = await _http.SendAsync(request, ct);

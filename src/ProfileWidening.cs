@@ -35,7 +35,7 @@ public static class ProfileWidening
             return null;    // no profile, or one the file does not name: nothing to widen
         // This first pass is made with no host list, and only an error in the refs stops here; the
         // last line repeats the call against the widened list.
-        var (refs, error) = VaultRefs.Of(recipe.Document, hosts: null);
+        var (refs, error) = VaultRefs.Of(recipe.Document, null);
         if (error != null)
             return null;    // a vault ref that does not say where it may be used
 
@@ -75,11 +75,11 @@ public static class ProfileWidening
         var widened = With(allowlistByProfile, profile, unmet);
         // Without a passing verdict the recipe still has nowhere to go and "yes" would end in
         // a second refusal.
-        var verdict = Guards.CheckHosts(recipe.AsJob(profile), widened);
+        var verdict = Guards.CheckHosts(recipe.AsJob(profile, null), widened);
         if (!verdict.Allowed)
             return null;
         // The returned list is exactly what AskText shows and Persist adds.
-        return VaultRefs.Of(recipe.Document, widened[profile]).Error is null ? unmet : null;
+        return VaultRefs.Of(recipe.Document, widened[profile]).error is null ? unmet : null;
     }
 
     /// <summary>The allowlist map with the profile's list extended by exactly the listed

@@ -625,11 +625,10 @@ public interface ILocalBrowser
     Task CloseSessionAsync(string sessionId, CancellationToken ct);
 
     /// <summary>
-    /// Åbner en bro til sessionen. Standard: <see cref="NotSupportedException"/>.
+    /// Åbner en bro til sessionen.
     /// </summary>
     Task AttachBridgeAsync(string sessionId, string wsUrl, bool control, int minutes,
-        CancellationToken ct)
-        => throw new NotSupportedException("denne motor-klient kan ikke åbne en bro");
+        CancellationToken ct);
 }
 
 /// <summary>

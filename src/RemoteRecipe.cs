@@ -86,7 +86,7 @@ public static class RemoteRecipe
             string text;
             try
             {
-                await using var stream = await response.Content.ReadAsStreamAsync(ct);
+                using var stream = await response.Content.ReadAsStreamAsync(ct);
                 // One spare byte detects overflow: a body of exactly 262144 bytes fits, while
                 // filling all 262145 bytes means the body exceeds MaxBytes.
                 var buffer = new byte[MaxBytes + 1];

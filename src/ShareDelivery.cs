@@ -75,7 +75,7 @@ public sealed class ShareDelivery
 
     private async Task PostFileAsync(string inboxId, string title, string path, string mime, bool notify, CancellationToken ct)
     {
-        await using var stream = File.OpenRead(path);
+        using var stream = File.OpenRead(path);
         using var req = new HttpRequestMessage(HttpMethod.Post, _shareBase.TrimEnd('/') + "/api/inboxes/" + Uri.EscapeDataString(inboxId) + "/shares");
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await _token.GetAsync(ct));
         // Title and file name are percent-escaped so non-ASCII text such as '—' travels as plain

@@ -199,7 +199,7 @@ public static class VaultRefs {
         // Entries are trimmed and lowercased so they compare with recipe hosts, which the regex
         // already forces to lowercase: " Example.org, a.example.org " gives {example.org,
         // a.example.org}.
-        var allowed = allowedRaw.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        var allowed = allowedRaw.Split(',').Select(h => h.Trim()).Where(h => h != "")
             .Select(h => h.ToLowerInvariant())
             .ToHashSet(StringComparer.Ordinal);
         foreach (var r in refs) {
@@ -259,7 +259,7 @@ public static class VaultRefs {
                     var whole = Str(step?["do"]) == "fill" && key == "value"
                         && wholeFromRef.Success && wholeFromRef.Groups[1].Value == name;
                     // Dotted access such as {{pw.length}} also counts as a use of pw.
-                    var inParam = ParamRef.Matches(text).Any(m => {
+                    var inParam = ParamRef.Matches(text).Cast<Match>().Any(m => {
                         var inner = m.Groups[1].Value.Trim();
                         return inner == name || inner.StartsWith(name + ".", StringComparison.Ordinal);
                     });
