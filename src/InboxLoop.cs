@@ -58,6 +58,54 @@ public sealed class InboxLoop
     private bool IsUnhandled(InboxShare s) => !_handled.Contains(s.Id);
 
     /// <summary>
+    /// Handles the oldest unhandled share in the inbox, if any: it is marked handled first, so a
+    /// share is acted on once, then read as an order, checked, approved by a person, given its
+    /// profile, run and answered. Idle when nothing waits.
+    /// </summary>
+    public async Task<JobLoop.Tick> TickAsync(CancellationToken ct)
+    {
+        _inboxId ??= await _inbox.EnsureAsync(ct);
+        var share = (await _inbox.ListAsync(_inboxId, ct)).FirstOrDefault(IsUnhandled);
+        if (share is null) return new JobLoop.Tick(JobLoop.Step.Idle);
+        _handled.Add(share.Id);
+
+        if (InboxOrders.WhyIgnore(share, _clock()) is { } ignored) return await Refuse(share, null, ignored, ct);
+        if (!InboxOrders.HasPayload(share)) return await Refuse(share, null, "sharen har intet indhold", ct);
+        var (order, error) = InboxOrders.Parse(share, await _inbox.ReadPayloadAsync(_inboxId, share.Id, ct));
+        if (order is null) return await Refuse(share, null, error ?? "ordren kunne ikke læses", ct);
+
+        var choice = InboxOrders.ChooseProfile(order.Recipe, _allowlist, _profileFolderExists);
+        if (choice.Profile is not { } profile) return await Refuse(share, order, choice.Reason, ct);
+        if (choice.NewHosts is null && ProfileWidening.Missing(order.Recipe, profile, _allowlist) is { } missing)
+            choice = choice with { WidenHosts = missing };
+        // The checks run against the profile as it would be after a yes.
+        var trial = ProfileWidening.With(_allowlist, profile, choice.NewHosts ?? choice.WidenHosts ?? []);
+        var job = order.Recipe.AsJob(profile, null);
+        foreach (var verdict in new[] { Guards.CheckNoCapture(job), Guards.CheckHosts(job, trial),
+                     Guards.CheckHumanGate(job), Guards.CheckVault(job, trial) })
+            if (!verdict.Allowed) return await Refuse(share, order, verdict.Reason!, ct);
+
+        var fingerprint = job.Fingerprint();
+        var changesProfile = choice.NewHosts is not null || choice.WidenHosts is not null;
+        if (changesProfile || !_approvals.IsApproved(fingerprint))
+        {
+            if (!await _approver.AskInboxAsync(ReceiptText.Inbox(order, choice, fingerprint), ct))
+                return await Refuse(share, order, "du sagde nej til den på denne maskine", ct);
+            _approvals.Approve(fingerprint);
+        }
+        if (choice.NewHosts is not null && _createProfile?.Invoke(choice) != true)
+            return await Refuse(share, order, $"profilen '{profile}' kunne ikke oprettes", ct);
+        if (choice.WidenHosts is { } widen && _widenProfile?.Invoke(profile, widen) != true)
+            return await Refuse(share, order, $"profilen '{profile}' kunne ikke udvides", ct);
+        if (changesProfile) _allowlist[profile] = trial[profile];
+
+        _log.Line($"indbakke: kører {order.Recipe.Slug} fra {share.Id} under profilen '{profile}'");
+        var outcome = await _run(order.Recipe with { Bridge = order.Bridge }, profile, order.Params, ct);
+        await Reply(share, order, outcome, ct);
+        return new JobLoop.Tick(outcome.Ok ? JobLoop.Step.Ran : JobLoop.Step.Failed, "share:" + share.Id, outcome.Headline);
+    }
+
+    /// <summary>
     /// Logs the refusal, sends a refusal text when a reply target is found, and returns a Refused
     /// tick tagged "share:&lt;id&gt;". The title falls back from the share title to the recipe
     /// title to the share id, and when no order was parsed the recipient is notified.

@@ -118,6 +118,73 @@ public sealed partial class JobLoop
     }
 
     /// <summary>
+    /// Runs an allowed job in the engine and reports how it went. The session is always closed, a
+    /// failed run or any error on the way is reported as Failure with its reason, and the seen
+    /// marks move only after a run that reached the bottom.
+    /// </summary>
+    private async Task<Tick> ExecuteAsync(RecipeJob job, string runId, CancellationToken ct)
+    {
+        string profile = job.Profile ?? "";
+        var marks = Watermarks.Of(job.Document);
+        string? key = WatermarkKey(job);
+        JsonNode? parameters = MergeParams(job.Params, key is null ? null : Watermarks.Parameters(marks, _seen.Read(key, profile)));
+        bool headed = _config.ShowBrowser || _config.HeadedJobProfiles.Contains(profile);
+        string? session = null;
+        try
+        {
+            _log.Line($"job {job.JobId} kører under profilen '{profile}'");
+            session = await _browser.OpenSessionAsync(profile, job.Channel ?? _config.DefaultChannel, ct, headed: headed);
+            await _browser.StartRunAsync(session, job.Document, parameters, ct);
+            RunResult result = await _browser.AwaitRunAsync(session,
+                TimeSpan.FromMilliseconds(job.TimeoutMs ?? _config.DefaultTimeoutMs),
+                waiting => _log.Line($"job {job.JobId} venter på et menneske: {waiting.Prompt}"), ct);
+            if (!result.Ok)
+            {
+                string reason = result.Error ?? result.Status;
+                _log.Line($"job {job.JobId} fejlede: {reason}");
+                await _platform.ReportAsync(job.JobId, runId, JobOutcome.Failure, "Opskriften fejlede: " + reason, ct);
+                return new Tick(Step.Failed, job.JobId, reason);
+            }
+
+            var notes = new StringBuilder();
+            int count = CountItems(result.Collected);
+            notes.AppendLine($"Høstede {count} emner.");
+            int created = 0;
+            if (job.Publish is { } target && result.Collected is { } harvest)
+            {
+                string token = target.Kind == PublishKind.News
+                    ? await _platform.MintAsync(job.JobId, target.Audience, ["news_intake"], ct)
+                    : "";
+                int sent = await _publisher.PublishAsync(target, token, harvest, job.TaskId, ct);
+                created = _publisher.CreatedCount;
+                notes.AppendLine($"Afleverede {sent} adresser ({target.Kind}).");
+            }
+            if (key is not null && result.Collected is { } seen)
+            {
+                if (result.ReachedRoundCap) notes.AppendLine("Runde-loftet blev nået, så høsten huskes ikke som set.");
+                else _seen.Advance(key, profile, marks, seen);
+            }
+            if (job.TaskId is not null && job.AssemblyLineId is not null) await HandBackAsync(job, result, notes, ct);
+            if (job.Publish is { Handoff: { } handoff } publish) await HandOffAsync(handoff, job, publish, result.Collected, created, notes, ct);
+
+            await _platform.ReportAsync(job.JobId, runId, JobOutcome.Success, notes.ToString(), ct);
+            _log.Line($"job {job.JobId} kørt: {count} emner");
+            return new Tick(Step.Ran, job.JobId, $"{count} emner");
+        }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            _log.Line($"job {job.JobId} fejlede: {e.Message}");
+            await _platform.ReportAsync(job.JobId, runId, JobOutcome.Failure, "Trayen kunne ikke køre opskriften: " + e.Message, ct);
+            return new Tick(Step.Failed, job.JobId, e.Message);
+        }
+        finally
+        {
+            if (session is not null)
+                try { await _browser.CloseSessionAsync(session, CancellationToken.None); } catch (Exception) { }
+        }
+    }
+
+    /// <summary>
     /// Returns a key built from profile and audience only when the profile is not blank and a
     /// publish target exists; otherwise it returns null.
     /// </summary>
