@@ -42,13 +42,15 @@ public static class RemoteRecipe
     }
 
     public static async Task<(FetchedRecipe? Fetched, string? Error)> FetchAsync(
-        HttpClient http, ProtocolRequest request, CancellationToken ct)
+        HttpClient http, ProtocolRequest request, CancellationToken ct, string? recipeBase = null)
     {
         // Rejects anything but an absolute https URL on AllowedHost before any request is made;
         // the host comparison ignores case.
         if (!Uri.TryCreate(request.BytesUrl, UriKind.Absolute, out var url) || url.Scheme != "https" ||
             !string.Equals(url.Host, AllowedHost, StringComparison.OrdinalIgnoreCase))
             return (null, "trayen henter kun opskrifter fra raw.githubusercontent.com");
+        // A configured base serves the same path from another server, e.g. one on this machine.
+        if (!string.IsNullOrEmpty(recipeBase)) url = new Uri(recipeBase!.TrimEnd('/') + url.AbsolutePath);
 
         HttpResponseMessage response;
         try

@@ -36,6 +36,8 @@ public sealed record TraySettings
     public string[] AllowedPublishHosts { get; init; } = ["service.example"];
 
     public string ShareBase { get; init; } = "https://share.service.example";
+    /// <summary>Server links' recipes are fetched from instead of their own host; empty keeps that host.</summary>
+    public string RecipeBase { get; init; } = "";
 
     public string DefaultChannel { get; init; } = "msedge";
 
