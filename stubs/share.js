@@ -62,12 +62,12 @@ async function handle(req, res) {
     const box = state.inboxes[p[2]];
     if (!box) return send(res, 404, { error: 'no such inbox' });
     const raw = await readBody(req);
-    const json = (req.headers['content-type'] || '').startsWith('application/json') ? JSON.parse(raw.toString('utf8')) : null;
+    const json = req.headers['x-share-filename'] === undefined ? JSON.parse(raw.toString('utf8')) : null;
     const bytes = json ? Buffer.from(json.text || '', 'utf8') : raw;
     const share = {
       id: id('shr'), direction: box.kind === 'agent' ? 'to_agent' : 'to_person',
       kind: json ? json.kind || 'text' : 'file', title: json ? json.title || '' : header(req, 'x-share-title'),
-      body: json ? json.text || '' : '', filename: json ? (json.kind === 'text' ? '' : json.filename || '') : header(req, 'x-share-filename'),
+      body: json ? json.text || '' : '', filename: json ? '' : header(req, 'x-share-filename'),
       size: bytes.length, from: header(req, 'x-share-from') || user, provider: '', senderRef: `user:${user}`, held: false,
       notify: req.headers['x-share-notify'] !== '0', receivedAt: new Date().toISOString(),
       contentType: json ? 'text/plain; charset=utf-8' : req.headers['content-type'] || 'application/octet-stream', bytes,
