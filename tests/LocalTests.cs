@@ -1,0 +1,70 @@
+/*
+ * What runs on this machine alone: demo and run of a recipe in the engine stand-in, the recipes
+ * listing, an OAuth recipe against the issuer stand-in with its tokens kept in the token store, a
+ * protocol link's recipe fetched from the raw host stand-in, the trace viewer, and the usage line.
+ */
+using System.Text.Json.Nodes;
+
+namespace Jalranor.BrowserTray.Tests;
+
+[Collection("tray")]
+public sealed class LocalTests(Trays trays)
+{
+    private static string RecipeFile(string name) => Path.Combine(Trays.Repo, "stubs", "recipes", name + ".json");
+
+    [Fact]
+    public async Task Demo_runs_a_recipe_file_and_writes_its_result()
+    {
+        Assert.Equal(0, await Commands.DemoAsync(RecipeFile("nyheder"), "lokal", null, CancellationToken.None));
+        var result = JsonNode.Parse(File.ReadAllText(RecipeFolder.ResultPath(TrayPaths.RecipesDir, "nyheder")))!;
+        Assert.Equal(3, result["result"]!["artikler"]!.AsArray().Count);
+    }
+
+    [Fact]
+    public async Task Run_and_recipes_find_a_recipe_in_the_folder_by_its_slug()
+    {
+        Directory.CreateDirectory(TrayPaths.RecipesDir);
+        File.Copy(RecipeFile("nyheder"), Path.Combine(TrayPaths.RecipesDir, "avisen.json"), true);
+        Assert.Equal(0, Commands.Recipes());
+        Assert.Equal(0, await Commands.RunFolderAsync("avisen", null, null, CancellationToken.None));
+        Assert.Equal(1, await Commands.RunFolderAsync("findes-ikke", null, null, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task An_oauth_recipe_signs_in_and_its_tokens_can_be_listed_and_exported()
+    {
+        Assert.Equal(0, await Commands.DemoAsync(RecipeFile("login"), "lokal", null, CancellationToken.None));
+        var saved = TokenStores.Default!()!.Load("login")!;
+        Assert.StartsWith("ey", (string?)saved["access_token"]);
+        Assert.Equal(0, Commands.Tokens(["list"]));
+        var file = Path.Combine(trays.Root, "login-export.json");
+        Assert.Equal(0, Commands.Tokens(["export", "login", file]));
+        Assert.Contains((string)saved["refresh_token"]!, File.ReadAllText(file));
+        Assert.Equal(1, Commands.Tokens(["export", "vault-passphrase", file]));
+    }
+
+    [Fact]
+    public async Task A_protocol_link_fetches_its_recipe_from_the_recipe_base_and_refuses_an_unknown_one()
+    {
+        var sha = new string('a', 40);
+        var (request, error) = Protocol.TryParse(Protocol.Link(ProtocolAction.Install, "jalranor", "opskrifter", "nyheder", sha));
+        Assert.Null(error);
+        var (fetched, fetchError) = await RemoteRecipe.FetchAsync(trays.Http, request!, CancellationToken.None, TraySettings.Load().RecipeBase);
+        Assert.Null(fetchError);
+        Assert.Equal("Nyheder fra byen", fetched!.Recipe.Title);
+        Assert.Equal(1, await Program.DispatchAsync([Protocol.Link(ProtocolAction.Run, "jalranor", "opskrifter", "mangler", sha)], CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task Show_trace_opens_a_trace_file_in_the_engines_viewer_and_refuses_a_missing_one()
+    {
+        var trace = Path.Combine(trays.Root, "spor.trace.zip");
+        File.WriteAllText(trace, "[]");
+        Assert.Equal(0, await Program.DispatchAsync(["show-trace", trace], CancellationToken.None));
+        Assert.Equal(1, await Program.DispatchAsync(["show-trace", trace + ".mangler"], CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task A_wrong_argument_prints_the_usage_and_exits_2() =>
+        Assert.Equal(2, await Program.DispatchAsync(["nope", "x"], CancellationToken.None));
+}
