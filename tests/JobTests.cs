@@ -62,6 +62,17 @@ public sealed class JobTests(Trays trays)
     }
 
     [Fact]
+    public async Task A_news_job_delivers_its_harvest_to_the_news_target_with_a_minted_token()
+    {
+        var recipe = Trays.Recipe("nyheder");
+        recipe["name"] = "Nyheder over https";
+        var id = await trays.QueueAsync(recipe, approved: true,
+            new JsonObject { ["audience"] = "byen", ["url"] = "https://127.0.0.1:8104" });
+        Assert.Equal(0, await Commands.OnceAsync(CancellationToken.None));
+        Assert.Contains("Afleverede 3 adresser (News)", (string?)(await trays.JobAsync(id))["logs"]);
+    }
+
+    [Fact]
     public async Task A_news_target_over_plain_http_is_refused_before_the_run()
     {
         var recipe = Trays.Recipe("nyheder");
