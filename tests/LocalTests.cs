@@ -65,6 +65,16 @@ public sealed class LocalTests(Trays trays)
     }
 
     [Fact]
+    public async Task Login_signed_in_with_a_device_code_and_enrolled_this_machine_as_a_runner()
+    {
+        var credential = TrayCredential.Load();
+        Assert.Equal("ejer/site", credential.Describe);
+        Assert.NotEmpty(credential.RefreshToken);
+        var runners = (await trays.PlatformStateAsync())["projects"]!["ejer/site"]!["runners"]!.AsArray();
+        Assert.Contains(runners, r => ((string?)r)!.StartsWith("browser-tray-"));
+    }
+
+    [Fact]
     public async Task A_wrong_argument_prints_the_usage_and_exits_2() =>
         Assert.Equal(2, await Program.DispatchAsync(["nope", "x"], CancellationToken.None));
 }
