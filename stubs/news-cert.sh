@@ -7,4 +7,7 @@ cd "$(dirname "$0")"
 [ -f news-cert.pem ] && [ -f news-key.pem ] && exit 0
 openssl req -x509 -newkey rsa:2048 -nodes -keyout news-key.pem -out news-cert.pem -days 365 \
   -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1 2>/dev/null
+# cert-sync makes the user store equal to the list; a new certificate under an old one's name is
+# dropped by the first pass, so a second pass adds it back.
+cert-sync --user news-cert.pem >/dev/null
 cert-sync --user news-cert.pem >/dev/null
