@@ -13,7 +13,9 @@ const state = { inboxes: {}, agents: {}, tickets: {} };
 const id = prefix => `${prefix}_${crypto.randomBytes(6).toString('hex')}`;
 
 function inbox(owner, displayName, kind) {
-  const box = { id: id('inb'), owner, kind, displayName, shares: [] };
+  // Inbox ids are dated: <yyyyMMddTHHmmssZ>-<eight hex>.
+  const stamp = new Date().toISOString().replace(/[-:]/g, '').replace(/\.\d+Z$/, 'Z');
+  const box = { id: `${stamp}-${crypto.randomBytes(4).toString('hex')}`, owner, kind, displayName, shares: [] };
   state.inboxes[box.id] = box;
   return box;
 }

@@ -47,18 +47,22 @@ public sealed class JobTests(Trays trays)
     }
 
     [Fact]
-    public async Task A_stakeholder_job_registers_its_harvest_and_the_watermark_keeps_it_from_coming_again()
+    public async Task A_stakeholder_job_registers_its_harvest_hands_off_a_card_and_the_watermark_keeps_it_from_coming_again()
     {
         var recipe = Trays.Recipe("nyheder");
         recipe["name"] = "Interessenter";
-        var publish = new JsonObject { ["kind"] = "stakeholders" };
+        await trays.StubAsync(HttpMethod.Post, Trays.Platform + "/stub/owners/ejer/projects/site/assembly-lines",
+            new JsonObject { ["id"] = "kartotek", ["name"] = "Kartotek", ["columns"] = new JsonArray(new JsonObject { ["id"] = "nye" }) });
+        var publish = new JsonObject { ["kind"] = "stakeholders", ["handoff"] = new JsonObject { ["assemblyLineId"] = "kartotek", ["columnId"] = "nye" } };
         var first = await trays.QueueAsync(recipe, approved: true, publish);
         Assert.Equal(0, await Commands.OnceAsync(CancellationToken.None));
         Assert.Contains("Afleverede 3 adresser (Stakeholders)", (string?)(await trays.JobAsync(first))["logs"]);
         var second = await trays.QueueAsync((JsonObject)recipe.DeepClone(), approved: true, (JsonObject)publish.DeepClone());
         Assert.Equal(0, await Commands.OnceAsync(CancellationToken.None));
         Assert.Contains("Høstede 0 emner", (string?)(await trays.JobAsync(second))["logs"]);
-        Assert.Equal(3, (await trays.PlatformStateAsync())["stakeholders"]!.AsArray().Count);
+        var state = await trays.PlatformStateAsync();
+        Assert.Equal(3, state["stakeholders"]!.AsArray().Count);
+        Assert.Single(state["tasks"]!["kartotek"]!.AsArray());
     }
 
     [Fact]
