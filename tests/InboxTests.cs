@@ -16,7 +16,7 @@ public sealed class InboxTests(Trays trays)
         public Task<bool> AskInboxAsync(string receipt, CancellationToken ct) => Task.FromResult(yes);
     }
 
-    private async Task<(InboxLoop Loop, JsonNode Replies)> SendAsync(JsonObject recipe, bool approve, string sender)
+    private async Task<InboxLoop> SendAsync(JsonObject recipe, bool approve, string sender)
     {
         var token = await trays.PersonTokenAsync();
         await trays.StubAsync(HttpMethod.Post, Trays.Share + "/stub/inboxes", new JsonObject { ["displayName"] = sender }, token);
@@ -24,7 +24,7 @@ public sealed class InboxTests(Trays trays)
         Assert.Equal(JobLoop.Step.Idle, (await loop.TickAsync(CancellationToken.None)).Step);
         await trays.StubAsync(HttpMethod.Post, $"{Trays.Share}/api/inboxes/{loop.InboxId}/shares", bearer: token,
             file: Encoding.UTF8.GetBytes(recipe.ToJsonString()), from: sender);
-        return (loop, (await trays.StubAsync(HttpMethod.Get, Trays.Share + "/stub/state", bearer: token))!);
+        return loop;
     }
 
     private async Task<JsonArray> RepliesToAsync(string sender) =>
@@ -34,7 +34,7 @@ public sealed class InboxTests(Trays trays)
     [Fact]
     public async Task A_share_is_run_and_the_reply_reaches_the_sender()
     {
-        var (loop, _) = await SendAsync(Trays.Recipe("nyheder"), approve: true, "Redaktionen");
+        var loop = await SendAsync(Trays.Recipe("nyheder"), approve: true, "Redaktionen");
         var tick = await loop.TickAsync(CancellationToken.None);
         Assert.Equal(JobLoop.Step.Ran, tick.Step);
         var replies = await RepliesToAsync("Redaktionen");
@@ -46,7 +46,7 @@ public sealed class InboxTests(Trays trays)
     {
         var recipe = Trays.Recipe("nyheder");
         recipe["name"] = "Afvist ordre";
-        var (loop, _) = await SendAsync(recipe, approve: false, "Naboen");
+        var loop = await SendAsync(recipe, approve: false, "Naboen");
         var tick = await loop.TickAsync(CancellationToken.None);
         Assert.Equal(JobLoop.Step.Refused, tick.Step);
         var reply = Assert.Single(await RepliesToAsync("Naboen"))!;
