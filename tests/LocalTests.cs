@@ -1,9 +1,12 @@
 /*
  * What runs on this machine alone: demo and run of a recipe in the engine stand-in, the recipes
  * listing, an OAuth recipe against the issuer stand-in with its tokens kept in the token store, a
- * protocol link's recipe fetched from the raw host stand-in, the trace viewer, and the usage line.
+ * protocol link's recipe fetched from the raw host stand-in, a failed run's trace in the viewer until
+ * Ctrl+C, and the usage line.
  */
+using System.Diagnostics;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 
 namespace Jalranor.BrowserTray.Tests;
 
@@ -56,11 +59,26 @@ public sealed class LocalTests(Trays trays)
     }
 
     [Fact]
-    public async Task Show_trace_opens_a_trace_file_in_the_engines_viewer_and_refuses_a_missing_one()
+    public async Task Show_trace_keeps_a_failed_runs_trace_in_the_viewer_until_ctrl_c_and_refuses_a_missing_one()
     {
-        var trace = Path.Combine(trays.Root, "spor.trace.zip");
-        File.WriteAllText(trace, "[]");
-        Assert.Equal(0, await Program.DispatchAsync(["show-trace", trace], CancellationToken.None));
+        var recipe = Path.Combine(trays.Root, "fejler.json");
+        File.WriteAllText(recipe, File.ReadAllText(RecipeFile("nyheder")).Replace("\"text\": \"Nyheder fra byen\"", "\"text\": \"Findes ikke\""));
+        Assert.Equal(1, await Commands.DemoAsync(recipe, "lokal", null, CancellationToken.None));
+        var trace = Path.Combine(TrayPaths.RecipesDir, "fejler.fejl.trace.zip");
+
+        // The command as a person runs it, in a terminal (script), so Ctrl+C reaches it as it does from a keyboard.
+        var start = new ProcessStartInfo("script", $"-qec \"mono '{typeof(Program).Assembly.Location}' show-trace '{trace}'\" /dev/null")
+            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+        using var command = Process.Start(start)!;
+        string? line;
+        while ((line = command.StandardOutput.ReadLine()) is not null && !line.Contains("http://")) { }
+        var viewer = Regex.Match(line ?? "", @"http://\S+").Value;
+        Assert.Contains("Findes ikke", await trays.Http.GetStringAsync(viewer));
+        command.StandardInput.Write('\x03');
+        command.StandardInput.Flush();
+        Assert.True(command.WaitForExit(10000));
+        Assert.Equal(0, command.ExitCode);
+        await Assert.ThrowsAsync<HttpRequestException>(() => trays.Http.GetStringAsync(viewer));
         Assert.Equal(1, await Program.DispatchAsync(["show-trace", trace + ".mangler"], CancellationToken.None));
     }
 
