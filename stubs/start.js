@@ -2,7 +2,9 @@
 // platform API 8101, sign-in issuer 8102, share service 8103, news target 8104 (https when
 // stubs/news-cert.pem and stubs/news-key.pem exist), and 8105, which stands in for the web the
 // recipes browse (stubs/site/) and for the raw file host that link recipes come from
-// (/<owner>/<repo>/<sha>/recipes/<slug>.json is read from stubs/recipes/). The local browser engine
+// (/<owner>/<repo>/<sha>/recipes/<slug>.json is read from stubs/recipes/); the web shop's login form
+// (site/butik.html) posts to /butik/log-ind, which lets in any user with a password and lists their
+// orders. Recipes reach the shop as butik.example, a name /etc/hosts points at 127.0.0.1. The local browser engine
 // is not started here: the tray downloads it from the platform stand-in and starts it itself.
 // Node, no packages.
 'use strict';
@@ -10,7 +12,7 @@ const http = require('http');
 const https = require('https');
 const fs = require('fs');
 const path = require('path');
-const { send } = require('./http-util');
+const { send, readBody } = require('./http-util');
 
 const host = '127.0.0.1';
 function serve(port, name, handle, tls) {
@@ -24,8 +26,16 @@ function serve(port, name, handle, tls) {
     () => console.log(`${name} on ${tls ? 'https' : 'http'}://${host}:${port}`));
 }
 
-function site(req, res) {
+async function site(req, res) {
   const url = new URL(req.url, 'http://site');
+  if (req.method === 'POST' && url.pathname === '/butik/log-ind') {
+    const form = new URLSearchParams((await readBody(req)).toString('utf8'));
+    const user = (form.get('user') || '').replace(/[^\w.@-]/g, '');
+    res.writeHead(user && form.get('password') ? 200 : 401, { 'content-type': 'text/html; charset=utf-8' });
+    return res.end(user && form.get('password')
+      ? `<h1>Velkommen, ${user}</h1>` + [1001, 1002].map(n => `<a href="/butik/ordre/${n}">Ordre ${n} for ${user}</a>`).join('\n')
+      : '<h1>Forkert brugernavn eller adgangskode</h1>');
+  }
   const m = url.pathname.match(/^\/[^/]+\/[^/]+\/[^/]+\/recipes\/([\w-]+\.json)$/);
   const file = m ? path.join(__dirname, 'recipes', m[1]) : path.join(__dirname, 'site', path.normalize(url.pathname));
   if (!file.startsWith(__dirname) || !fs.existsSync(file) || fs.statSync(file).isDirectory()) return send(res, 404, { error: 'not found' });

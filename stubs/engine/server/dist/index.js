@@ -63,10 +63,13 @@ function linksOf(page) {
 
 // Follows redirects by hand; a target that cannot be reached still becomes the page's address, as a
 // browser shows the address of a page it could not load (the way an OAuth redirect ends).
-async function load(url) {
+// A form's fields, when given, are posted to the first address.
+async function load(url, form) {
   for (let hop = 0; hop < 10; hop++) {
     let res;
-    try { res = await fetch(url, { redirect: 'manual' }); } catch (e) {
+    try {
+      res = await fetch(url, form && hop === 0 ? { redirect: 'manual', method: 'POST', body: new URLSearchParams(form) } : { redirect: 'manual' });
+    } catch (e) {
       if (hop > 0) return { url, html: '', status: 0 };
       throw new Error(`could not load ${url}: ${e.cause ? e.cause.code || e.cause.message : e.message}`);
     }
@@ -114,12 +117,22 @@ async function step(run, s, params) {
     }
     case 'click': {
       const link = linksOf(need()).find(l => l.text.includes(s.text || ''));
-      if (!link) throw new Error(`step '${s.id}': no link with the text "${s.text}"`);
-      run.page = await load(link.href);
-      return `followed ${link.href}`;
+      if (link) { run.page = await load(link.href); return `followed ${link.href}`; }
+      // A button in the page's form sends the filled fields to the form's action.
+      const form = /<form\b([^>]*)>([\s\S]*?)<\/form>/i.exec(page.html);
+      if (!form || !/<button\b/i.test(form[2]) || !textOf(form[2]).includes(s.text || '')) throw new Error(`step '${s.id}': no link or button with the text "${s.text}"`);
+      const attr = name => (form[1].match(new RegExp(`${name}\\s*=\\s*["']([^"']*)`, 'i')) || [])[1];
+      const action = new URL(attr('action') || page.url, page.url);
+      const post = (attr('method') || '').toLowerCase() === 'post';
+      if (!post) action.search = new URLSearchParams(run.fields).toString();
+      run.page = await load(action.toString(), post ? run.fields : undefined);
+      return `sent the form to ${action.pathname}`;
     }
     case 'fill':
     case 'type':
+      // The value goes into the field the selector names by its last word (input[name=user], #user).
+      run.fields[(String(s.selector || '').match(/([\w-]+)\W*$/) || [])[1]] = s.value;
+      return `${s.do} done`;
     case 'press':
       return `${s.do} done`;
     case 'screenshot':
@@ -207,7 +220,7 @@ const server = http.createServer(async (req, res) => {
     if (parts[3] === 'run' && req.method === 'POST') {
       if (run.state === 'running' || run.state === 'waiting') return send(res, 409, { error: 'a run is already going' });
       const body = await readJson(req);
-      Object.assign(run, { state: 'running', steps: [], result: {}, error: undefined, stepId: undefined });
+      Object.assign(run, { state: 'running', steps: [], result: {}, fields: {}, error: undefined, stepId: undefined });
       execute(run, body.recipe || {}, body.params || {});
       return send(res, 202, { state: run.state });
     }
