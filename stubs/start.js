@@ -31,8 +31,9 @@ async function site(req, res) {
   if (req.method === 'POST' && url.pathname === '/butik/log-ind') {
     const form = new URLSearchParams((await readBody(req)).toString('utf8'));
     const user = (form.get('user') || '').replace(/[^\w.@-]/g, '');
-    res.writeHead(user && form.get('password') ? 200 : 401, { 'content-type': 'text/html; charset=utf-8' });
-    return res.end(user && form.get('password')
+    const inside = Boolean(user && form.get('password'));
+    res.writeHead(inside ? 200 : 401, { 'content-type': 'text/html; charset=utf-8' });
+    return res.end(inside
       ? `<h1>Velkommen, ${user}</h1>` + [1001, 1002].map(n => `<a href="/butik/ordre/${n}">Ordre ${n} for ${user}</a>`).join('\n')
       : '<h1>Forkert brugernavn eller adgangskode</h1>');
   }

@@ -13,12 +13,10 @@ namespace Jalranor.BrowserTray.Tests;
 [Collection("tray")]
 public sealed class LocalTests(Trays trays)
 {
-    private static string RecipeFile(string name) => Path.Combine(Trays.Repo, "stubs", "recipes", name + ".json");
-
     [Fact]
     public async Task Demo_runs_a_recipe_file_and_writes_its_result()
     {
-        Assert.Equal(0, await Commands.DemoAsync(RecipeFile("nyheder"), "lokal", null, CancellationToken.None));
+        Assert.Equal(0, await Commands.DemoAsync(Trays.RecipeFile("nyheder"), "lokal", null, CancellationToken.None));
         var result = JsonNode.Parse(File.ReadAllText(RecipeFolder.ResultPath(TrayPaths.RecipesDir, "nyheder")))!;
         Assert.Equal(3, result["result"]!["artikler"]!.AsArray().Count);
     }
@@ -27,7 +25,7 @@ public sealed class LocalTests(Trays trays)
     public async Task Run_and_recipes_find_a_recipe_in_the_folder_by_its_slug()
     {
         Directory.CreateDirectory(TrayPaths.RecipesDir);
-        File.Copy(RecipeFile("nyheder"), Path.Combine(TrayPaths.RecipesDir, "avisen.json"), true);
+        File.Copy(Trays.RecipeFile("nyheder"), Path.Combine(TrayPaths.RecipesDir, "avisen.json"), true);
         Assert.Equal(0, Commands.Recipes());
         Assert.Equal(0, await Commands.RunFolderAsync("avisen", null, null, CancellationToken.None));
         Assert.Equal(1, await Commands.RunFolderAsync("findes-ikke", null, null, CancellationToken.None));
@@ -36,7 +34,7 @@ public sealed class LocalTests(Trays trays)
     [Fact]
     public async Task An_oauth_recipe_signs_in_and_its_tokens_can_be_listed_and_exported()
     {
-        Assert.Equal(0, await Commands.DemoAsync(RecipeFile("login"), "lokal", null, CancellationToken.None));
+        Assert.Equal(0, await Commands.DemoAsync(Trays.RecipeFile("login"), "lokal", null, CancellationToken.None));
         var saved = TokenStores.Default!()!.Load("login")!;
         Assert.StartsWith("ey", (string?)saved["access_token"]);
         Assert.Equal(0, Commands.Tokens(["list"]));
@@ -62,7 +60,7 @@ public sealed class LocalTests(Trays trays)
     public async Task Show_trace_keeps_a_failed_runs_trace_in_the_viewer_until_ctrl_c_and_refuses_a_missing_one()
     {
         var recipe = Path.Combine(trays.Root, "fejler.json");
-        File.WriteAllText(recipe, File.ReadAllText(RecipeFile("nyheder")).Replace("\"text\": \"Nyheder fra byen\"", "\"text\": \"Findes ikke\""));
+        File.WriteAllText(recipe, File.ReadAllText(Trays.RecipeFile("nyheder")).Replace("\"text\": \"Nyheder fra byen\"", "\"text\": \"Findes ikke\""));
         Assert.Equal(1, await Commands.DemoAsync(recipe, "lokal", null, CancellationToken.None));
         var trace = Path.Combine(TrayPaths.RecipesDir, "fejler.fejl.trace.zip");
 

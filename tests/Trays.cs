@@ -85,8 +85,9 @@ public sealed class Trays : IAsyncLifetime
     public Task<string> PersonTokenAsync() =>
         new StoredUserToken(new Auth.DeviceLogin(Http), TraySettings.Load().ServerHost).GetAsync(CancellationToken.None);
 
-    public static JsonObject Recipe(string name) =>
-        (JsonObject)JsonNode.Parse(File.ReadAllText(Path.Combine(Repo, "stubs", "recipes", name + ".json")))!;
+    public static string RecipeFile(string name) => Path.Combine(Repo, "stubs", "recipes", name + ".json");
+
+    public static JsonObject Recipe(string name) => (JsonObject)JsonNode.Parse(File.ReadAllText(RecipeFile(name)))!;
 
     /// <summary>Queues a job on the platform stand-in; approved on this machine when asked.</summary>
     public async Task<string> QueueAsync(JsonObject recipe, bool approved, JsonObject? publish = null)

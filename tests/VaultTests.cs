@@ -77,7 +77,7 @@ public sealed class VaultTests(Trays trays)
         var item = await ConnectedAsync();
         await GrantAsync(item);
         var recipe = Path.Combine(trays.Root, "butik.json");
-        File.WriteAllText(recipe, File.ReadAllText(Path.Combine(Trays.Repo, "stubs", "recipes", "butik.json"))
+        File.WriteAllText(recipe, File.ReadAllText(Trays.RecipeFile("butik"))
             .Replace("VAULT_ID", Field(item, "vault")).Replace("ITEM_ID", Field(item, "item")));
         Assert.Equal(0, await Commands.DemoAsync(recipe, null, null, CancellationToken.None));
         var result = JsonNode.Parse(File.ReadAllText(RecipeFolder.ResultPath(TrayPaths.RecipesDir, "butik")))!;
