@@ -65,8 +65,9 @@ public sealed class LocalTests(Trays trays)
         var trace = Path.Combine(TrayPaths.RecipesDir, "fejler.fejl.trace.zip");
 
         // The command as a person runs it, in a terminal (script), so Ctrl+C reaches it as it does from a keyboard.
-        // Mono gives Ctrl+C to the program only in a terminal that is not TERM=dumb, as CI's is.
-        var start = new ProcessStartInfo("script", $"-qec \"mono '{typeof(Program).Assembly.Location}' show-trace '{trace}'\" /dev/null")
+        // Mono gives Ctrl+C to the program only in a terminal that is not TERM=dumb, as CI's is; exec, so that
+        // no shell (dash, where SHELL is unset) also gets the Ctrl+C and ends with 130 after the tray has ended with 0.
+        var start = new ProcessStartInfo("script", $"-qec \"exec mono '{typeof(Program).Assembly.Location}' show-trace '{trace}'\" /dev/null")
             { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, Environment = { ["TERM"] = "xterm" } };
         using var command = Process.Start(start)!;
         string? line;
