@@ -45,7 +45,7 @@ public sealed record RecipeJob
         var def = job?["agentDefinition"];
         var payload = def?["browserRecipePayload"];
         var recipe = payload?["recipe"];
-        var jobId = job?["id"]?.GetValue<string>();
+        var jobId = job?["id"] is JsonValue id && id.GetValueKind() == System.Text.Json.JsonValueKind.String ? id.GetValue<string>() : null;
         if (recipe is null || string.IsNullOrEmpty(jobId))
         {
             return null;
@@ -91,8 +91,8 @@ public sealed record RecipeJob
     /// is a different fingerprint and the person approves again. The wire
     /// <c>runId</c> and the <c>taskId</c> are not covered.
     ///
-    /// When the job carries <c>params</c>, their key names are covered too,
-    /// sorted ordinally so the digest does not depend on key order.
+    /// When the job carries <c>params</c>, their names and values are covered
+    /// too, sorted ordinally by name so the digest does not depend on key order.
     /// </summary>
     public string Fingerprint()
     {
@@ -108,7 +108,7 @@ public sealed record RecipeJob
             covered["params"] = new JsonArray(
                 pp.Select(p => p.Key)
                   .Order(StringComparer.Ordinal)
-                  .Select(k => (JsonNode?)JsonValue.Create(k))
+                  .Select(k => (JsonNode?)new JsonArray(JsonValue.Create(k), pp[k]?.DeepClone()))
                   .ToArray());
         }
 

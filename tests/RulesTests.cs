@@ -37,6 +37,8 @@ public sealed class RulesTests
         Assert.Contains("127.0.0.2", Guards.CheckHosts(Job("http://127.0.0.2/"), Allow).Reason);
         Assert.False(Guards.CheckParams(Job("http://127.0.0.1/{{side}}", parameters: new JsonObject { ["ukendt"] = "x" }), Allow).Allowed);
         Assert.False(Guards.CheckParams(Job("{{side}}", parameters: new JsonObject { ["side"] = "http://127.0.0.2/" }), Allow).Allowed);
+        Assert.NotEqual(Job("http://127.0.0.1/{{side}}", parameters: new JsonObject { ["side"] = "a" }).Fingerprint(),
+            Job("http://127.0.0.1/{{side}}", parameters: new JsonObject { ["side"] = "b" }).Fingerprint());
         Assert.False(Guards.CheckHumanGate(Job("http://127.0.0.1/", "click")).Allowed);
         var https = new PublishTarget { Kind = PublishKind.News, Audience = "byen", Url = "https://127.0.0.1" };
         Assert.True(Guards.CheckPublish(https, ["127.0.0.1"]).Allowed);
