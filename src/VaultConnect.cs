@@ -363,7 +363,7 @@ public static class VaultConnect
 
     /// <summary>
     /// With an identity file already present, it only checks it can be unlocked and resumes at
-    /// approval; otherwise it runs add (or uses addOutput), enrol, then approve, saving state
+    /// approval, or fails when the approval on record no longer holds; otherwise it runs add (or uses addOutput), enrol, then approve, saving state
     /// before approval.
     /// </summary>
     public static async Task<VaultConnect.Step> ConnectAsync(
@@ -390,7 +390,12 @@ public static class VaultConnect
                 return Step.Fail(
                     $"{identity} findes fra en tidligere opsætning, men vaulten godtager den ikke, og trayen har ikke gemt dens fingeraftryk. " +
                     $"Find dens agent-id med `vault agent whoami --identity \"{identity}\"`, tilbagekald den (`vault agent revoke --agent <id>`), slet filen og prøv igen.");
-            if (existing.Approved) return Step.Done;
+            // Callers come here only when the vault did not accept the identity, so an approval
+            // on record no longer holds (the agent was revoked).
+            if (existing.Approved)
+                return Step.Fail(
+                    $"{identity} er godkendt i en tidligere opsætning, men vaulten godtager den ikke længere. " +
+                    $"Tilbagekald agenten (`vault agent revoke --agent {existing.AgentId}`), slet filen og prøv igen.");
             return await ApproveAsync(exe, identity, existing, token, ownerPassphrase, log, ct);
         }
 

@@ -69,6 +69,16 @@ public sealed class VaultTests(Trays trays)
         Assert.Contains(Field(item, "item"), await reader.StatusAsync(CancellationToken.None));
         Assert.Equal("hemmelig", (await reader.ReadAsync(Field(item, "vault"), Field(item, "item"), CancellationToken.None))["password"]);
         Assert.Equal(0, await Commands.VaultStatusAsync(CancellationToken.None));
+
+        // The owner revokes the agent: connecting again must not say that it is connected.
+        var data = Environment.GetEnvironmentVariable("VAULT_STUB_DATA")!;
+        var kept = File.ReadAllText(data);
+        var revoked = JsonNode.Parse(kept)!;
+        revoked["agents"] = new JsonArray();
+        File.WriteAllText(data, revoked.ToJsonString());
+        Console.SetIn(new StringReader("ejerkode\n"));
+        Assert.Equal(1, await VaultConnect.ConnectCommandAsync(Path.Combine(trays.Root, "add.txt"), CancellationToken.None));
+        File.WriteAllText(data, kept);
     }
 
     [Fact]
