@@ -148,9 +148,8 @@ public sealed class LocalBrowserClient : ILocalBrowser
                     // wait.
                     var key = prompt + "|" + string.Join(",",
                         data.Select(p => p.Key + "=" + p.Value));
-                    // raisedPrompt is not cleared when the run resumes. A wait identical to the
-                    // last reported one is therefore not reported again, even after a pause in
-                    // between.
+                    // raisedPrompt is cleared when the run resumes, so a wait identical to the
+                    // last reported one is reported again after the run went on in between.
                     if (key != raisedPrompt)
                     {
                         raisedPrompt = key;
@@ -158,6 +157,7 @@ public sealed class LocalBrowserClient : ILocalBrowser
                     }
                 }
             }
+            else raisedPrompt = null;
             // Only "done" counts as success. Any status other than done, failed or waiting just
             // keeps polling.
             if (status == "done" || status == "failed")

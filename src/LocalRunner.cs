@@ -410,6 +410,9 @@ public sealed class LocalRunner
             // The folder is created only when there is at least one media artifact.
             Directory.CreateDirectory(dir);
             var dest = Path.Combine(dir, name);
+            // A second file of the same name in this run gets n in its name rather than overwrite the first.
+            if (saved.Contains(dest, StringComparer.OrdinalIgnoreCase))
+                dest = Path.Combine(dir, $"{Path.GetFileNameWithoutExtension(name)}-{n}{Path.GetExtension(name)}");
             // Unlike evidence, a failed media download is not caught and propagates out of
             // RunAsync.
             await browser.SaveArtifactAsync(artifact.Url, dest, ct);

@@ -42,8 +42,8 @@ public static class ReceiptText
         sb.AppendLine($"Kilde      : {fetched.Request.Owner}/{fetched.Request.Repo}");
         sb.AppendLine($"Commit     : {fetched.Request.Sha}");
         sb.AppendLine($"Opskrift   : {fetched.Request.Slug}.json");
-        sb.AppendLine($"Hedder     : {fetched.Recipe.Title}");
-        if (fetched.Recipe.Description is { } d)
+        sb.AppendLine($"Hedder     : {OneLine(fetched.Recipe.Title)}");
+        if (OneLine(fetched.Recipe.Description) is { } d)
         {
             sb.AppendLine($"Gør        : {d}");
         }

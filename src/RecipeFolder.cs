@@ -65,7 +65,7 @@ public static class RecipeFolder
         {
             text = File.ReadAllText(path);
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // A read failure becomes a broken entry carrying the exception message instead of
             // aborting the whole listing.
@@ -98,7 +98,7 @@ public static class RecipeFolder
         // as a string in the result array; otherwise the recipe is rejected.
         foreach (var mark in Watermarks.Of(doc))
         {
-            if (doc["params"]?[mark.Param] is null)
+            if ((doc["params"] as JsonObject)?[mark.Param] is null)
                 return (null, $"trinnet henter 'knownIn': \"{mark.Param}\", men opskriften erklærer ingen parameter med det navn");
             if (doc["result"] is not JsonArray columns ||
                 !columns.Any(n => n is JsonValue v && v.GetValueKind() == System.Text.Json.JsonValueKind.String && v.GetValue<string>() == mark.As))

@@ -1,8 +1,8 @@
 /*
- * What runs on this machine alone: demo and run of a recipe in the engine stand-in, the recipes
- * listing, an OAuth recipe against the issuer stand-in with its tokens kept in the token store, a
- * protocol link's recipe fetched from the raw host stand-in, a failed run's trace in the viewer until
- * Ctrl+C, and the usage line.
+ * What runs on this machine alone: demo and run of a recipe in the engine stand-in (its waits and
+ * media files), the recipes listing, an OAuth recipe against the issuer stand-in with its tokens kept
+ * in the token store, a protocol link's recipe fetched from the raw host stand-in and its receipt, a
+ * failed run's trace in the viewer until Ctrl+C, and the usage line.
  */
 using System.Diagnostics;
 using System.Text.Json.Nodes;
@@ -22,11 +22,33 @@ public sealed class LocalTests(Trays trays)
     }
 
     [Fact]
+    public async Task Demo_tells_of_a_wait_that_comes_again_and_keeps_two_media_files_of_one_name()
+    {
+        var recipe = Trays.Recipe("nyheder");
+        recipe["steps"]!.AsArray().Insert(1, new JsonObject { ["do"] = "human", ["prompt"] = "Log ind igen" });
+        recipe["steps"]!.AsArray().Insert(2, new JsonObject { ["do"] = "wait", ["ms"] = 1500 });
+        recipe["steps"]!.AsArray().Insert(3, new JsonObject { ["do"] = "human", ["prompt"] = "Log ind igen" });
+        foreach (var page in new[] { "nyheder.html", "butik.html" })
+            recipe["steps"]!.AsArray().Add(new JsonObject { ["do"] = "media", ["url"] = "http://127.0.0.1:8105/" + page, ["filename"] = "side.html" });
+        var file = Path.Combine(trays.Root, "vent.json");
+        File.WriteAllText(file, recipe.ToJsonString());
+        var logged = File.Exists(TrayPaths.LogFile) ? File.ReadAllLines(TrayPaths.LogFile).Length : 0;
+        Assert.Equal(0, await Commands.DemoAsync(file, "lokal", null, CancellationToken.None));
+        Assert.Equal(2, File.ReadAllLines(TrayPaths.LogFile).Skip(logged).Count(l => l.EndsWith("venter på et menneske: Log ind igen")));
+        Assert.Equal(2, Directory.GetFiles(Path.Combine(TrayPaths.RecipesDir, "vent.media")).Length);
+    }
+
+    [Fact]
     public async Task Run_and_recipes_find_a_recipe_in_the_folder_by_its_slug()
     {
         Directory.CreateDirectory(TrayPaths.RecipesDir);
         File.Copy(Trays.RecipeFile("nyheder"), Path.Combine(TrayPaths.RecipesDir, "avisen.json"), true);
+        var broken = Trays.Recipe("nyheder");
+        broken["params"] = new JsonArray("set");
+        File.WriteAllText(Path.Combine(TrayPaths.RecipesDir, "brudt.json"), broken.ToJsonString());
         Assert.Equal(0, Commands.Recipes());
+        Assert.Single(RecipeFolder.List(TrayPaths.RecipesDir).Broken, b => b.Path.EndsWith("brudt.json"));
+        File.Delete(Path.Combine(TrayPaths.RecipesDir, "brudt.json"));
         Assert.Equal(0, await Commands.RunFolderAsync("avisen", null, null, CancellationToken.None));
         Assert.Equal(1, await Commands.RunFolderAsync("findes-ikke", null, null, CancellationToken.None));
     }
@@ -53,6 +75,8 @@ public sealed class LocalTests(Trays trays)
         var (fetched, fetchError) = await RemoteRecipe.FetchAsync(trays.Http, request!, CancellationToken.None, TraySettings.Load().RecipeBase);
         Assert.Null(fetchError);
         Assert.Equal("Nyheder fra byen", fetched!.Recipe.Title);
+        var titled = fetched with { Recipe = fetched.Recipe with { Title = "Nyheder\nVærter     : andet.example" } };
+        Assert.DoesNotContain("\nVærter     : andet", ReceiptText.Body(titled, ProfileChoice.Use("lokal"), false));
         Assert.Equal(1, await Program.DispatchAsync([Protocol.Link(ProtocolAction.Run, "jalranor", "opskrifter", "mangler", sha)], CancellationToken.None));
     }
 
