@@ -169,7 +169,7 @@ public sealed class CliVaultReader(string exe, string identityPath, ITokenStore 
   /// <summary>Whether this tray's identity holds grants — which decides whether
   /// <c>vault-connect</c> is the right button or <c>vault-setup</c> is what was meant.</summary>
   public async Task<bool> ConnectedAsync(CancellationToken ct) =>
-    (await RunAsync(["agent", "grants", "--identity", _identity], TimeSpan.FromMinutes(1), ct)).Item1 == 0;
+    File.Exists(_identity) && (await RunAsync(["agent", "grants", "--identity", _identity], TimeSpan.FromMinutes(1), ct)).Item1 == 0;
 
   /// <summary>Runs the CLI with no console of its own and returns what it said. Every call is
   /// bounded: a stall must error out, not block the tray. The tray's session token is never on

@@ -24,8 +24,8 @@ public static class Receipt
         // wantsRun is true only for the Run action and picks the title, heading and button label.
         var wantsRun = fetched.Request.Action == ProtocolAction.Run;
         var canInstall = choice.Profile != null;
-        // Each '\n' in body is later replaced with Environment.NewLine, which the multiline
-        // TextBox needs before it will break lines.
+        // Each line end in body (AppendLine writes Environment.NewLine) is later made one
+        // Environment.NewLine, which the multiline TextBox needs before it will break lines.
         var body = ReceiptText.Body(fetched, choice, replaces, deliverTo);
 
         using var window = new Form
@@ -56,7 +56,7 @@ public static class Receipt
             BorderStyle = BorderStyle.FixedSingle,
             Font = new Font(FontFamily.GenericMonospace, 9f),
             Dock = DockStyle.Fill,
-            Text = body.Replace("\n", Environment.NewLine),
+            Text = body.Replace("\r\n", "\n").Replace("\n", Environment.NewLine),
         };
 
         // answer stays Cancel unless the go button is clicked; the final return also checks for

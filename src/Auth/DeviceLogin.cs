@@ -186,8 +186,9 @@ public sealed class DeviceLogin(HttpClient http)
             if (ok)
             {
                 // Passing null as fallback means a response without refresh_token leaves
-                // RefreshToken null.
-                return TokenOf(body, fallbackRefresh: null);
+                // RefreshToken null; a body that is not JSON fails the login like an error body.
+                try { return TokenOf(body, fallbackRefresh: null); }
+                catch (JsonException) { return Result.Failed(Short(body)); }
             }
 
             ErrorBody? error;
