@@ -282,10 +282,11 @@ public static class VaultConnect
     }
 
     /// <summary>
-    /// Prompt text for a grant; the recipe clause appears only when a recipe is given.
+    /// Prompt text for a grant; the recipe clause appears only when a recipe is given, its title
+    /// kept to one line.
     /// </summary>
     public static string AskText(string vault, string item, string recipe) =>
-        $"Trayen skal have adgang til «{item}» i vaulten «{vault}»{(string.IsNullOrEmpty(recipe) ? "" : " til " + recipe)}.\n\n" +
+        $"Trayen skal have adgang til «{item}» i vaulten «{vault}»{(string.IsNullOrEmpty(recipe) ? "" : " til " + new string(recipe.Select(c => char.IsControl(c) ? ' ' : c).ToArray()))}.\n\n" +
         "Skriv din vault-adgangskode for at give adgangen. Den gemmes ikke.\n" +
         "Bagefter godkender du stadig hver læsning på telefonen.";
 
