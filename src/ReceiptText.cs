@@ -221,6 +221,6 @@ public static class ReceiptText
     /// <c>OneLine(null)</c> is null, so a display helper can drop a line
     /// outright.
     /// </summary>
-    private static string? OneLine(string? value) =>
+    internal static string? OneLine(string? value) =>
         value is null ? null : new string(value.Select(c => char.IsControl(c) || c is '\u2028' or '\u2029' ? ' ' : c).ToArray());
 }

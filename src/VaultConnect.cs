@@ -286,7 +286,7 @@ public static class VaultConnect
     /// kept to one line.
     /// </summary>
     public static string AskText(string vault, string item, string recipe) =>
-        $"Trayen skal have adgang til «{item}» i vaulten «{vault}»{(string.IsNullOrEmpty(recipe) ? "" : " til " + new string(recipe.Select(c => char.IsControl(c) ? ' ' : c).ToArray()))}.\n\n" +
+        $"Trayen skal have adgang til «{item}» i vaulten «{vault}»{(string.IsNullOrEmpty(recipe) ? "" : " til " + ReceiptText.OneLine(recipe))}.\n\n" +
         "Skriv din vault-adgangskode for at give adgangen. Den gemmes ikke.\n" +
         "Bagefter godkender du stadig hver læsning på telefonen.";
 
@@ -364,8 +364,8 @@ public static class VaultConnect
 
     /// <summary>
     /// With an identity file already present, it only checks it can be unlocked and resumes at
-    /// approval, or fails when the approval on record no longer holds; otherwise it runs add (or uses addOutput), enrol, then approve, saving state
-    /// before approval.
+    /// approval, or fails when the approval on record no longer holds; otherwise it runs add (or
+    /// uses addOutput), enrol, then approve, saving state before approval.
     /// </summary>
     public static async Task<VaultConnect.Step> ConnectAsync(
         string exe,
