@@ -92,16 +92,16 @@ public static class Engine
     {
         try
         {
-            var sti = new ProcessStartInfo("node", "--version") {
+            var startInfo = new ProcessStartInfo("node", "--version") {
                 RedirectStandardOutput = true, RedirectStandardError = true,
                 UseShellExecute = false, CreateNoWindow = true };
-            using var run = Process.Start(sti);
+            using var run = Process.Start(startInfo);
             if (run == null) return false;
             // Output is read to the end before the bounded wait; the wait's result is not checked,
             // so the version is judged on whatever was printed.
-            var ud = run.StandardOutput.ReadToEnd();
+            var output = run.StandardOutput.ReadToEnd();
             run.WaitForExit(5000);
-            return NodeIsUsable(ud);
+            return NodeIsUsable(output);
         }
         catch (Exception) { return false; }
     }
@@ -109,14 +109,14 @@ public static class Engine
     // checksums-filen er <sha256>␠filnavn som vanligt; null når filen ikke er med
     public static string? ChecksumFor(string checksumsBody, string fileName)
     {
-        foreach (var rad in checksumsBody.Split('\n'))
+        foreach (var line in checksumsBody.Split('\n'))
         {
-            var par = rad.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var fields = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
             // Trim also strips a trailing \r from CRLF files, and the leading '*' is the
             // binary-mode marker. The name must match exactly and the hash must be 64 characters.
             // The first matching line wins, and the hash is lowercased to compare with
             // Sha256Async.
-            if (par.Length >= 2 && par[^1].TrimStart('*') == fileName && par[0].Length == 64) return par[0].ToLowerInvariant();
+            if (fields.Length >= 2 && fields[^1].TrimStart('*') == fileName && fields[0].Length == 64) return fields[0].ToLowerInvariant();
         }
         return null;
     }

@@ -262,7 +262,7 @@ public static class Guards
             () => CheckHumanGate(job),
             () => CheckApproval(job, approvals),
         })
-            { var check2 = check(); if (!check2.Allowed) return check2; }
+            { var verdict = check(); if (!verdict.Allowed) return verdict; }
         return Verdict.Ok;
     }
 

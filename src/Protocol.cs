@@ -163,7 +163,7 @@ public static class Protocol
     /// <summary>Første forekomst vinder pr. navn.</summary>
     static Dictionary<string, string> Query(string query)
     {
-        var out_ = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var pair in query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries))
         {
             // A pair with no '=' (eq -1) or starting with '=' (eq 0) is dropped; 'a=' keeps key
@@ -175,9 +175,9 @@ public static class Protocol
             var key = Uri.UnescapeDataString(pair[..eq].Replace('+', ' '));
             var value = Uri.UnescapeDataString(pair[(eq + 1)..].Replace('+', ' '));
             // First occurrence wins: 'sha=a…&sha=b…' keeps the first sha.
-            if (!out_.ContainsKey(key)) out_[key] = value;
+            if (!values.ContainsKey(key)) values[key] = value;
         }
-        return out_;
+        return values;
     }
 
     /// <summary>

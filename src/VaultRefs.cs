@@ -231,18 +231,18 @@ public static class VaultRefs {
                 return null;
             case JsonObject obj: {
                 // Et trins id og comment er ikke skærmindhold.
-                var macro = obj["do"] is JsonValue mv
-                    && mv.GetValueKind() == JsonValueKind.String;
+                var isStep = obj["do"] is JsonValue doValue
+                    && doValue.GetValueKind() == JsonValueKind.String;
                 // Nested objects without their own do stay attributed to the enclosing step, so
                 // the step id in the message is that step's.
-                var o = macro ? obj : step;
+                var owningStep = isStep ? obj : step;
                 foreach (var (k, child) in obj) {
                     // Only the step object's own id and comment are skipped; keys with those names
                     // in nested objects are still scanned.
-                    if (ReferenceEquals(obj, o) && (k == "id" || k == "comment")) {
+                    if (ReferenceEquals(obj, owningStep) && (k == "id" || k == "comment")) {
                         continue;
                     }
-                    if (FirstMisuse(child, names, o, k) is { } hit) {
+                    if (FirstMisuse(child, names, owningStep, k) is { } hit) {
                         return hit;
                     }
                 }
@@ -250,7 +250,7 @@ public static class VaultRefs {
             }
             case JsonValue v when v.GetValueKind() == JsonValueKind.String:
                 var text = v.GetValue<string>();
-                var sid = Str(step?["id"]) ?? "?";
+                var stepId = Str(step?["id"]) ?? "?";
                 foreach (var name in names) {
                     var wholeFromRef = WholeRef.Match(text);
                     // The only allowed use is a fill step whose value is exactly one ref to this
@@ -267,7 +267,7 @@ public static class VaultRefs {
                     // even without braces.
                     var bare = key is not null && BareNameKeys.Contains(key) && text == name;
                     if (!whole && (inParam || bare)) {
-                        return (name, sid, key ?? "?");
+                        return (name, stepId, key ?? "?");
                     }
                 }
                 return null;
@@ -292,13 +292,13 @@ public static class VaultRefs {
                 }
                 return null;
             case JsonObject obj: {
-                var sid = Str(obj["id"]) ?? "?";
+                var stepId = Str(obj["id"]) ?? "?";
                 if (Str(obj["do"]) == "press") {
                     // A press step without a key presses Enter; a key that is present but not a
                     // string becomes null and is refused.
                     var pressed = obj.ContainsKey("key") ? Str(obj["key"]) : "Enter";
                     if (pressed is null || !PressKeys.Contains(pressed)) {
-                        return $"trin '{sid}' trykker '{obj["key"]}', men en opskrift med et login fra vaulten må kun trykke Enter, Tab eller Escape";
+                        return $"trin '{stepId}' trykker '{obj["key"]}', men en opskrift med et login fra vaulten må kun trykke Enter, Tab eller Escape";
                     }
                 }
                 if (Str(obj["do"]) == "human") {
@@ -306,12 +306,12 @@ public static class VaultRefs {
                     if (obj["data"] is JsonArray data) {
                         var leak = data.Select(Str).FirstOrDefault(d => d is not null && secrets.Contains(d));
                         if (leak is not null) {
-                            return $"trin '{sid}' sender '{leak}' med i human.data, men den er hemmelig";
+                            return $"trin '{stepId}' sender '{leak}' med i human.data, men den er hemmelig";
                         }
                     }
-                    var wtch = Str(obj["watch"]?["as"]);
-                    if (wtch is not null && secrets.Contains(wtch)) {
-                        return $"trin '{sid}' lægger watch.as i '{wtch}', men den er hemmelig";
+                    var watchAs = Str(obj["watch"]?["as"]);
+                    if (watchAs is not null && secrets.Contains(watchAs)) {
+                        return $"trin '{stepId}' lægger watch.as i '{watchAs}', men den er hemmelig";
                     }
                 }
                 // Recurses into every child, so step objects nested inside other steps are checked
@@ -342,11 +342,11 @@ public static class VaultRefs {
         }
         // All refs share one item by the check in Of, so the first ref's item id stands for all of
         // them.
-        var itm = refs[0].Item;
+        var itemId = refs[0].Item;
         // Only the last eight characters are shown: an id ending in 0123456789abcdef prints as
         // itm_…89abcdef.
-        var kort = itm.Length > 8 ? itm[^8..] : itm;
-        yield return "Vault      : itm_…" + kort + " → " + string.Join(", ",
+        var shortId = itemId.Length > 8 ? itemId[^8..] : itemId;
+        yield return "Vault      : itm_…" + shortId + " → " + string.Join(", ",
             refs.Select(r => $"{r.Param} ({r.Field}, {(r.PasswordInput ? "kun kodeordsfelt" : "synligt felt")})"));
         // Hosts are merged across refs and duplicates dropped, keeping first-seen order.
         yield return "             skrives KUN på " + string.Join(", ",
