@@ -362,7 +362,7 @@ public sealed partial class JobLoop
         // Høsten afleveres først, som json.
         if (result.Collected is { } harvest)
         {
-            byte[] body = System.Text.Encoding.UTF8.GetBytes(harvest.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+            byte[] body = Encoding.UTF8.GetBytes(harvest.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
             using (var ms = new MemoryStream(body))
             {
                 uploaded.Add(await _platform.UploadAssetAsync(

@@ -611,8 +611,8 @@ public interface ILocalBrowser
     /// </summary>
     Task SaveArtifactAsync(string url, string toFile, CancellationToken ct);
 
-    Task StartRunAsync(string sessionId, System.Text.Json.Nodes.JsonNode document,
-        System.Text.Json.Nodes.JsonNode? parameters, CancellationToken ct);
+    Task StartRunAsync(string sessionId, JsonNode document,
+        JsonNode? parameters, CancellationToken ct);
 
     /// <summary>
     /// onWaiting receives each RunWaiting notice while the run waits; ConsoleLog.Attention has a
