@@ -129,7 +129,7 @@ public static partial class InboxOrders
                 var target = rt.GetValue<string>().Trim();
                 // The trimmed id is validated by handing Delivery.Parse the same "share:" form a
                 // delivery target takes. Only the bare id is stored.
-                if (Delivery.Parse("share:" + target).Item1 is null)
+                if (Delivery.Parse("share:" + target).Value is null)
                     return (null, $"'replyTo' er ikke et Agent Share-indbakke-id: '{target}'");
                 replyTo = target;
             }

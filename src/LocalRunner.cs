@@ -388,7 +388,7 @@ public sealed class LocalRunner
         if (Guards.VerbsIn(job.Document).Any(v => string.Equals(v, "media", StringComparison.OrdinalIgnoreCase)))
             return TimeSpan.FromTicks(Math.Max(ceiling.Ticks, MediaWait.Ticks));
         // En opskrift med vault-felter venter på telefonens godkendelse.
-        if (VaultRefs.Of(job.Document, null).Item1.Count > 0)
+        if (VaultRefs.Of(job.Document, null).refs.Count > 0)
             return TimeSpan.FromTicks(Math.Max(ceiling.Ticks, AttendedWait.Ticks));
         return ceiling;
     }

@@ -98,11 +98,10 @@ public sealed class CliVaultReader(string exe, string identityPath, ITokenStore 
   /// <summary>One read. A pending release takes the process as long as the human takes —
   /// <c>--wait</c> with a long window.</summary>
   public async Task<IReadOnlyDictionary<string, string>> ReadAsync(string vault, string item, CancellationToken ct) {
-    var read = await RunAsync([
+    var (code, stdout, stderr) = await RunAsync([
       "agent", "read", "--identity", _identity, "--vault", vault, "--item", item, "--json",
       "--wait", $"{(int)ApprovalWait.TotalMinutes}m"
     ], ApprovalWait + TimeSpan.FromMinutes(1), ct);
-    var (code, stdout, stderr) = read;
     if (code != 0) throw new VaultReadException(Classify(stderr));
     try {
       var node = JsonNode.Parse(stdout);
@@ -149,7 +148,7 @@ public sealed class CliVaultReader(string exe, string identityPath, ITokenStore 
             if (!made.Ok) return made;
             // The ask outlived the pre-flight's check: decide again and
             // grant only what is still missing.
-            if ((await DecideAsync(vault, item, ct)).Item1 == VaultConnect.Need.Ready) return VaultConnect.Step.Done;
+            if ((await DecideAsync(vault, item, ct)).Need == VaultConnect.Need.Ready) return VaultConnect.Step.Done;
           }
           return await VaultConnect.GrantAsync(exe, _identity, vault, item, recipe, token, pass, log, ct);
         }, ct);
@@ -158,7 +157,7 @@ public sealed class CliVaultReader(string exe, string identityPath, ITokenStore 
   }
 
   /// <summary>No identity file means <i>no identity</i>; otherwise the grants decide.</summary>
-  private async Task<(VaultConnect.Need, string?)> DecideAsync(string vault, string item, CancellationToken ct) {
+  private async Task<(VaultConnect.Need Need, string? Why)> DecideAsync(string vault, string item, CancellationToken ct) {
     if (!File.Exists(_identity)) return VaultConnect.Decide(false, null, null, null, vault, item);
     var (code, stdout, stderr) = await RunAsync(["agent", "grants", "--json", "--identity", _identity],
       TimeSpan.FromMinutes(1), ct);
@@ -169,12 +168,12 @@ public sealed class CliVaultReader(string exe, string identityPath, ITokenStore 
   /// <summary>Whether this tray's identity holds grants — which decides whether
   /// <c>vault-connect</c> is the right button or <c>vault-setup</c> is what was meant.</summary>
   public async Task<bool> ConnectedAsync(CancellationToken ct) =>
-    File.Exists(_identity) && (await RunAsync(["agent", "grants", "--identity", _identity], TimeSpan.FromMinutes(1), ct)).Item1 == 0;
+    File.Exists(_identity) && (await RunAsync(["agent", "grants", "--identity", _identity], TimeSpan.FromMinutes(1), ct)).Code == 0;
 
   /// <summary>Runs the CLI with no console of its own and returns what it said. Every call is
   /// bounded: a stall must error out, not block the tray. The tray's session token is never on
   /// the command line — the identity is a file.</summary>
-  private async Task<(int, string, string)> RunAsync(string[] args, TimeSpan limit, CancellationToken ct) {
+  private async Task<(int Code, string Stdout, string Stderr)> RunAsync(string[] args, TimeSpan limit, CancellationToken ct) {
     if (!File.Exists(_identity))
       throw new VaultReadException("trayen er ikke tilmeldt vaulten (ingen identitet på " + _identity + "; kør `altavex-agent-browser-tray vault-connect`)");
     var token = _bearer == null ? null : await FreshTokenAsync(_bearer, ct);

@@ -121,12 +121,12 @@ public static class Protocol
 
         Delivery? deliver = null;
         // An empty to= is treated as no to= at all; otherwise Delivery.Parse returns a target, or
-        // null with its message in Item2, which becomes this call's error.
+        // null with its message in Error, which becomes this call's error.
         if (query.TryGetValue("to", out var toRaw) && toRaw.Length > 0)
         {
             var parsed = Delivery.Parse(toRaw);
-            deliver = parsed.Item1;
-            if (deliver == null) return (null, parsed.Item2);
+            deliver = parsed.Value;
+            if (deliver == null) return (null, parsed.Error);
         }
         // IsSha accepts either case, and lowercasing here makes upper- and lowercase sha links
         // produce the same request.
