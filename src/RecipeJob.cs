@@ -45,7 +45,7 @@ public sealed record RecipeJob
         var def = job?["agentDefinition"];
         var payload = def?["browserRecipePayload"];
         var recipe = payload?["recipe"];
-        var jobId = job?["id"] is JsonValue id && id.GetValueKind() == System.Text.Json.JsonValueKind.String ? id.GetValue<string>() : null;
+        var jobId = Str(job?["id"]);
         if (recipe is null || string.IsNullOrEmpty(jobId))
         {
             return null;
